@@ -11,6 +11,13 @@ namespace zaltaRix
 	[Serializable]
 	public partial class CSharpScriptManagedWrapper : IDisposable
 	{
+		public unsafe CSharpScriptManagedWrapper()
+		{
+			this._cSharpScript = new CSharpScriptEngine();
+			this._comObjects = new List<object>();
+			this._cSharpScriptUnmanagedWrapper = (CSharpScriptUnmanagedWrapper*)Module1.@new(96UL);
+		}
+
 		private unsafe object VariantToObject(tagVARIANT* pVariant)
 		{
 			// Marshal.GetObjectForNativeVariant reads the VARIANT without taking ownership; the
@@ -84,6 +91,12 @@ namespace zaltaRix
 		public void AddErrorCallback()
 		{
 			this._cSharpScript.AddErrorCallback(new ErrorHandler(this.ErrorHandlerWrapper));
+			GC.KeepAlive(this);
+		}
+
+		private unsafe void ErrorHandlerWrapper(string errorMessage)
+		{
+			Module1.ReportError(this._cSharpScriptUnmanagedWrapper, errorMessage);
 			GC.KeepAlive(this);
 		}
 
