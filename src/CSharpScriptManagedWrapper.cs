@@ -22,7 +22,7 @@ namespace zaltaRix
 		{
 			// Marshal.GetObjectForNativeVariant reads the VARIANT without taking ownership; the
 			// caller still owns and must clear pVariant.
-			object result = Marshal.GetObjectForNativeVariant((IntPtr)((void*)pVariant));
+			object result = Marshal.GetObjectForNativeVariant((IntPtr)pVariant);
 			// Keeps this instance reachable until the native call returns, so a finalizer cannot
 			// run while native state is still in use; every public method repeats this.
 			GC.KeepAlive(this);
@@ -42,10 +42,9 @@ namespace zaltaRix
 			CSharpScriptUnmanagedWrapper* ptr = this._cSharpScriptUnmanagedWrapper;
 			if (ptr != null)
 			{
-				CSharpScriptUnmanagedWrapper* cSharpScriptUnmanagedWrapper = ptr;
-				Module1.agu(cSharpScriptUnmanagedWrapper);
+				Module1.agu(ptr);
 				// The size passed must match the size of the native allocation being freed.
-				Module1.delete((void*)cSharpScriptUnmanagedWrapper, 96UL);
+				Module1.delete(ptr, 96UL);
 				// Nulling the field makes a second release a no-op, so repeated Dispose calls
 				// never free twice.
 				this._cSharpScriptUnmanagedWrapper = null;
