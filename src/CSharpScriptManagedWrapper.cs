@@ -139,36 +139,26 @@ namespace zaltaRix
 			}
 			else if (optionName == "evrilixCSharpScriptUseErrorCallback")
 			{
-				string a = "true";
 				// Only "true" or "false", case-insensitive, change the setting; any other value
 				// leaves it unchanged. A null value throws here.
-				if (optionValue.ToLower() == a)
+				if (optionValue.ToLower() == "true")
 				{
 					CSharpScriptEngine.UseErrorCallback = true;
 				}
-				else
+				else if (optionValue.ToLower() == "false")
 				{
-					string a2 = "false";
-					if (optionValue.ToLower() == a2)
-					{
-						CSharpScriptEngine.UseErrorCallback = false;
-					}
+					CSharpScriptEngine.UseErrorCallback = false;
 				}
 			}
 			else if (optionName == "AllowDebug")
 			{
-				string a = "true";
-				if (optionValue.ToLower() == a)
+				if (optionValue.ToLower() == "true")
 				{
 					this._cSharpScript.AllowDebug = true;
 				}
-				else
+				else if (optionValue.ToLower() == "false")
 				{
-					string a2 = "false";
-					if (optionValue.ToLower() == a2)
-					{
-						this._cSharpScript.AllowDebug = false;
-					}
+					this._cSharpScript.AllowDebug = false;
 				}
 			}
 			else if (optionName == "evrilixCSharpScriptKeepAppDomainsLoaded")
